@@ -114,6 +114,40 @@ public static partial class Program
         return Run(args);
     }
 
+    /// <summary>引数を読んで比べる（RennoBex も同じプロセスの中からこれを呼ぶ）。
+    /// 0 同じ・1 違う・2 引数や入力の誤り（「uvd: …」を 1 行）。</summary>
+    public static int Run(string[] args)
+    {
+        try
+        {
+            if (args.Length > 0 && args[0] == "apply") return Apply.Run(args[1..]);
+            if (args is ["--version"]) { Console.WriteLine($"uvd {Version} (build {BuildNumber})"); return 0; }
+            var a = CliArgs.Parse(args);
+            if (a.Help) { Console.WriteLine(Usage); return 0; }
+            if (a.Open && a.Positional.Count == 0) return LaunchGui(null) ? 0 : 2;
+            if (a.Positional.Count != 2) throw new ArgumentException("使い方: uvd 旧 新 [オプション]（-h で詳しく）");
+            if (a.Open) a.ResultDir ??= ResultPackage.NewFolder(a.TempDir);
+            if (a.ResultDir == null) return Dispatch(a);
+            Directory.CreateDirectory(a.ResultDir);
+            var kept = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(new TeeWriter(stdout, kept));
+            int code;
+            try { code = Dispatch(a); }
+            finally { Console.SetOut(stdout); }
+            a.Result.Summary = [.. kept.ToString().Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)];
+            a.Result.Save(a.ResultDir);
+            if (a.Open) LaunchGui(a.ResultDir);
+            return code;
+        }
+        catch (Exception ex) when (ex is ArgumentException or FileNotFoundException or DirectoryNotFoundException or InvalidDataException
+            or IOException or NotSupportedException or UnauthorizedAccessException or InvalidOperationException or FormatException)
+        {
+            Console.Error.WriteLine("uvd: " + (ex is FileNotFoundException { FileName: { } f } ? ex.Message + ": " + f : ex.Message));
+            return 2;
+        }
+    }
+
     /// <summary>
     /// Order matters. Two folders are handled first, a file paired with a folder is rejected, and
     /// -unordered takes precedence over -key.

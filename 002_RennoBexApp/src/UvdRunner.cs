@@ -16,7 +16,7 @@ public static partial class UvdRunner
     /// 比較には時間がかかることがあるので、UI へ進捗を渡す。
     /// Console.Out/Error は大域状態なので、読取りと比較は直列化する。
     /// </summary>
-    public static async Task<Outcome> RunAsync(string[] args, Action<double> progress)
+    public static async Task<Outcome> RunAsync(string[] args, Action<double>? progress = null)
     {
         // Console.SetOut and SetError change process-wide state, so overlapping runs would swap or
         // restore each other's streams. Only one run proceeds at a time.
@@ -36,7 +36,7 @@ public static partial class UvdRunner
                 Console.SetError(err);
                 try
                 {
-                    int code = Program.Run(args);
+                    int code = Uvd.Cli.Program.Run(args);
                     return new Outcome(code, captured.ToString(), err.Text);
                 }
                 finally

@@ -71,7 +71,7 @@ public sealed class CsvFile
         // again against that encoding's own signature, so a foreign BOM is not skipped.
         if (encoding is { } explicitEncoding && explicitEncoding != detected)
         {
-            byte[] sig = TextEncodings.Bom(c.Encoding)!;
+            byte[] sig = TextEncodings.Bom(c.Encoding, 1);
             bom = sig is { Length: > 0 } && buf.AsSpan(0, n).StartsWith(sig) ? sig.Length : 0;
         }
         c.BomLength = bom;

@@ -28,7 +28,7 @@ public sealed class CsvRowIndex
     {
         // Only ASCII-compatible encodings are allowed because row ends, commas and quotes are
         // searched for as single bytes.
-        var probe = CsvFile.Probe(path, null, (byte)',');
+        var probe = CsvFile.Probe(path, null, (byte)',', true);
         if (!TextEncodings.IsAsciiCompatible(probe.Encoding))
             throw new NotSupportedException("UTF-16 の CSV は画面に出せません: " + path);
         var enc = TextEncodings.Get(probe.Encoding);

@@ -146,7 +146,7 @@ public sealed class TableDiffView : DockPanel, IResultView
         {
             var raw = _index.RawRow(_raw, i);
             var fs = new List<CsvBytes.Field>();
-            CsvBytes.Split(raw, (byte)',', fs, trim: true);
+            CsvBytes.Split(raw, (byte)',', fs, quotes: true);
             var cells = new string[fs.Count];
             // One buffer serves every field of the row; unquoting only shortens a field, so the
             // row length is enough, with 16 as a floor for empty rows.

@@ -249,7 +249,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 			if(row.Length==0)continue;
 			if(top){top=false;continue;}    // 見出し
 			CsvBytes.Split(row,fd.Delimiter,fields,true);
-			string Cell(int i)
+			string Cell(ReadOnlySpan<byte> row,int i)
 			{
 				if(i>=fields.Count)return "";
 				var f=fields[i];
@@ -257,9 +257,9 @@ public sealed class ApplyEngine(ApplyOptions o)
 				if(t.Length<v.Length)t=new byte[v.Length*2];
 				return encD.GetString(t,0,CsvBytes.Unquote(v,f.Quoted,t));
 			}
-			var kind=Cell(0);
+			var kind=Cell(row,0);
 			var key=new string[cols];
-			for(int i=0;i<cols;i++)key[i]=Cell(1+i);
+			for(int i=0;i<cols;i++)key[i]=Cell(row,1+i);
 			string keyText=string.Join("＋",key);
 			switch(kind)
 			{
@@ -271,7 +271,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 				adds.GetOrAdd(EncodeKey(key,encN,"新"),keyText); break;
 			case "変更":
 				res.DiffChanged++;
-				var col=Cell(1+cols);var oldT=Cell(2+cols);var newT=Cell(3+cols);
+				var col=Cell(row,1+cols);var oldT=Cell(row,2+cols);var newT=Cell(row,3+cols);
 				int ci=Array.IndexOf(fo.Header,col);
 				if(ci<0){res.UnknownColumns++;Problem(res,$"変更 {keyText} {col}: 旧に無い列なので反映しない");break;}
 				byte[]? newBytes;try{newBytes=encO.GetBytes(newT);}catch(EncoderFallbackException){newBytes=null;}

@@ -40,7 +40,7 @@ internal sealed class DiffSink : IDisposable
             // The extra column is quoted once here, not on every row.
             var h = new ArrayBufferWriter<byte>();
             h.Write(","u8);
-            CsvBytes.WriteField(h, Encoding.UTF8.GetBytes(extraColumn), ',');
+            CsvBytes.WriteField(h, Encoding.UTF8.GetBytes(extraColumn), (byte)',');
             _extra = h.WrittenSpan.ToArray();
         }
         _enabled = enabled;
@@ -77,7 +77,7 @@ internal sealed class DiffSink : IDisposable
         if (_extra != null) Put(_extra);
         PutKey(row, keyParts);
         PutByte((byte)',');
-        CsvBytes.WriteField(_buf, columnNameUtf8, ','); // 列名は CSV 由来で任意を含む
+        CsvBytes.WriteField(_buf, columnNameUtf8, (byte)','); // 列名は CSV 由来で任意を含む
         PutByte((byte)',');
         PutValue(oldRaw, oldQuoted); // 原文はクォート付きのまま出さない
         PutByte((byte)',');
@@ -146,7 +146,7 @@ internal sealed class DiffSink : IDisposable
 
         if (_encIsUtf8)
         {
-            CsvBytes.WriteField(_buf, inner, ',');
+            CsvBytes.WriteField(_buf, inner, (byte)',');
             return;
         }
         // utf-8 以外: いったん文字にしてから UTF-8 へ。
@@ -159,7 +159,7 @@ internal sealed class DiffSink : IDisposable
         try
         {
             int bc = Encoding.UTF8.GetBytes(_chars.AsSpan(0, cc), tmp);
-            CsvBytes.WriteField(_buf, tmp.AsSpan(0, bc), ',');
+            CsvBytes.WriteField(_buf, tmp.AsSpan(0, bc), (byte)',');
         }
         finally { System.Buffers.ArrayPool<byte>.Shared.Return(tmp); }
     }

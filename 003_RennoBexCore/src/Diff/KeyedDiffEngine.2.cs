@@ -25,7 +25,7 @@ public sealed class KeyedDiffOptions
     public FileEncoding? OldEncoding { get; init; }
     public FileEncoding? NewEncoding { get; init; }
     public byte? Delimiter { get; init; }
-    public (string Column, string Label)? ExtraColumn { get; init; }
+    public (string Name, string Value)? ExtraColumn { get; init; }
     public bool WholeLine { get; init; }
     public bool Quotes { get; init; } = true;
     public bool AppendOutput { get; init; }
