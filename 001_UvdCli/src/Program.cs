@@ -128,7 +128,7 @@ public static partial class Program
             if (a.Positional.Count != 2) throw new ArgumentException("使い方: uvd 旧 新 [オプション]（-h で詳しく）");
             if (a.Open) a.ResultDir ??= ResultPackage.NewFolder(a.TempDir);
             if (a.ResultDir == null) return Dispatch(a);
-            Directory.CreateDirectory(a.ResultDir);
+            Directory.CreateDirectory(a.ResultDir = Path.GetFullPath(a.ResultDir));
             var kept = new StringWriter();
             var stdout = Console.Out;
             Console.SetOut(new TeeWriter(stdout, kept));
