@@ -1,7 +1,12 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace RennoBex.Tests;
 
@@ -86,13 +91,47 @@ public class DocumentTests
         Assert.Contains("在庫,false,true", csv);
     }
 
+    // 段落ごと（Word）・行ごと（PDF）に書く
+    static string Doc(Temp t, string name, params string[] lines)
+    {
+        if (name.EndsWith(".docx"))
+        {
+            using var doc = WordprocessingDocument.Create(t[name], WordprocessingDocumentType.Document);
+            doc.AddMainDocumentPart().Document = new(new W.Body(lines.Select(l => new W.Paragraph(new W.Run(new W.Text(l))))));
+            return t[name];
+        }
+        var b = new PdfDocumentBuilder();
+        var page = b.AddPage(PageSize.A4);
+        var font = b.AddStandard14Font(Standard14Font.Helvetica);
+        for (int i = 0; i < lines.Length; i++)
+            page.AddText(lines[i], 12, new PdfPoint(50, 700 - 20 * i), font);
+        File.WriteAllBytes(t[name], b.Build());
+        return t[name];
+    }
+
+    [Theory]
+    [InlineData("docx", "-old line", "+new line")]
+    [InlineData("pdf", "-old line", "+new line")]
+    // Excel は 1 行が「シート!A行[タブ]値…」。空のセルも列を保つ
+    [InlineData("xlsx", "-商品!A3\t2\tみかん\t\tFALSE\t2\n", "+商品!A3\t2\tみかん\t\tTRUE\t2\n")]
+    public void Text_ComparesExtractedText(string ext, string minus, string plus)
+    {
+        using var t = new Temp();
+        var (a, b) = ext == "xlsx" ? Books(t)
+            : (Doc(t, "a." + ext, "Title", "old line", "end"), Doc(t, "b." + ext, "Title", "new line", "end"));
+        var r = Cli.Run(a, b, "-o", t["d.diff"]);
+        Assert.Equal(1, r.Code);
+        var diff = File.ReadAllText(t["d.diff"]);
+        Assert.Contains(minus, diff);
+        Assert.Contains(plus, diff);
+    }
+
     [Fact]
     public void WordWithKey_IsRefused()
     {
         using var t = new Temp();
-        using (var doc = WordprocessingDocument.Create(t["a.docx"], WordprocessingDocumentType.Document))
-            doc.AddMainDocumentPart().Document = new(new DocumentFormat.OpenXml.Wordprocessing.Body());
-        var r = Cli.Run(t["a.docx"], t["a.docx"], "-key", "ID");
+        var a = Doc(t, "a.docx", "x");
+        var r = Cli.Run(a, a, "-key", "ID");
         Assert.Equal(2, r.Code);
         Assert.Contains("Word は表として照合できません", r.Err);
     }

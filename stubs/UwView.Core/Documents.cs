@@ -44,7 +44,7 @@ namespace UwView.Core.Documents
                     : type.Contains("presentationml") || type.Contains("ms-powerpoint") ? OfficeKind.Ppt
                     : OfficeKind.Unknown;
             }
-            catch (FileFormatException) { return OfficeKind.Unknown; }
+            catch (Exception e) when (e is FileFormatException or InvalidDataException) { return OfficeKind.Unknown; }
         }
 
         /// <summary>文章を行で返す。Word は段落、PDF はページごとの行、スライドは段落。
