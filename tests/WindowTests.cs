@@ -1,0 +1,131 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using RennoBex.App;
+using RennoBex.App.Views;
+using Xunit;
+
+namespace RennoBex.Tests;
+
+/// <summary>主画面（MainWindow）を Avalonia.Headless の上で、本物の画面の部品のまま動かす。</summary>
+public class WindowTests
+{
+    const string Old = "id,name\n1,a\n2,b\n3,c\n";
+    const string New = "id,name\n1,a\n2,B\n4,d\n";
+
+    /// <summary>画面は裏で読み込むので、できるまで待つ。</summary>
+    static async Task Until(Func<bool> ok)
+    {
+        for (var i = 0; i < 500 && !ok(); i++) await Task.Delay(20);
+        Assert.True(ok());
+    }
+
+    static string Header(TabItem t) => ((TextBlock)((StackPanel)t.Header!).Children[0]).Text!;
+
+    [Fact]
+    public Task TableResult_OpensInTab_AppliesTakenRows_AndCloses() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        var (o, n) = (t.Write("old.csv", Old), t.Write("new.csv", New));
+        Assert.Equal(1, Cli.Run(o, n, "-key", "id", "-result", t["res"]).Code);
+        var w = new MainWindow();
+        w.OpenResult(t["res"]);
+        var tab = Assert.IsType<TabItem>(Assert.Single(w._tabs.Items));
+        Assert.Equal("old.csv ↔ new.csv", Header(tab));
+        var view = Assert.IsType<TableDiffView>(tab.Content);
+        await Until(() => view._list.ItemCount == 3);
+
+        // 削除（3,c）を外して反映する。
+        var deleted = Enumerable.Range(0, 3).Single(i => view.Row(i)[0] == "削除");
+        view._taken[deleted] = false;
+        var outcome = await view.ApplyToAsync(t["out.csv"]);
+        Assert.Equal(0, outcome.ExitCode);
+        Assert.Equal("id,name\n1,a\n2,B\n3,c\n4,d\n", File.ReadAllText(t["out.csv"]).Replace("\r\n", "\n"));
+        Assert.Equal(Loc.F("Applied", t["out.csv"]), w._status.Text);
+
+        // タブの × で閉じる（Release）。
+        var close = ((StackPanel)tab.Header!).Children.OfType<Button>().Single();
+        close.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Empty(w._tabs.Items);
+
+        // 読めない結果は赤で知らせる。
+        w.OpenResult(t["nothing"]);
+        Assert.StartsWith(Loc.F("CannotLoadResult", ""), w._status.Text);
+        Assert.Equal(Avalonia.Media.Brushes.Red, w._status.Foreground);
+        Assert.Empty(w._tabs.Items);
+    });
+
+    [Fact]
+    public Task FolderResult_DoubleClickOnDifferentRow_OpensPairTab() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        Directory.CreateDirectory(t["o"]); Directory.CreateDirectory(t["n"]);
+        t.Write("o/x.csv", Old); t.Write("n/x.csv", New);
+        t.Write("o/s.csv", Old); t.Write("n/s.csv", Old);
+        Assert.Equal(1, Cli.Run(t["o"], t["n"], "-result", t["res"]).Code);
+        var w = new MainWindow();
+        w._key.Text = "id";   // 組はパネルの条件で比べる（表として）
+        w.OpenResult(t["res"]);
+        var view = Assert.IsType<FolderDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
+        await Until(() => view._list.ItemCount == 1);   // 既定は違いだけ
+
+        view._list.SelectedIndex = 0;
+        view._list.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        await Until(() => w._tabs.ItemCount == 2);
+        var pair = (TabItem)w._tabs.Items[1]!;
+        Assert.Equal("x.csv ↔ x.csv", Header(pair));
+        var table = Assert.IsType<TableDiffView>(pair.Content);
+        await Until(() => table._list.ItemCount == 3);
+        w.CloseAll();
+    });
+
+    [Fact]
+    public Task Compare_FromPanel_OpensResultTab_OrTellsWhyNot() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        var w = new MainWindow();
+        await w.CompareAsync();
+        Assert.Equal(Loc.T("NeedBoth"), w._status.Text);
+
+        // ファイルとフォルダは比べられない: uvd の言葉を添えて赤で。
+        w._old.Text = t.Write("old.csv", Old);
+        w._new.Text = t.Dir;
+        Assert.False(w._include.IsEnabled);
+        await w.CompareAsync();
+        Assert.StartsWith(Loc.F("CannotCompare", "uvd: "), w._status.Text);
+        Assert.Empty(w._tabs.Items);
+
+        w._new.Text = t.Write("new.csv", New);
+        w._key.Text = "id";
+        await w.CompareAsync();
+        var view = Assert.IsType<TableDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
+        await Until(() => view._list.ItemCount == 3);
+        Assert.NotEqual(Avalonia.Media.Brushes.Red, w._status.Foreground);
+        w.CloseAll();
+    });
+
+    [Fact]
+    public Task Language_SwitchRelabels_AndIsKeptInSettings() => Headless.Run(() =>
+    {
+        using var t = new Temp();
+        Environment.SetEnvironmentVariable("RENNOBEX_SETTINGS", t.Dir);
+        try
+        {
+            Loc.Set(true);
+            var w = new MainWindow();
+            Assert.Equal("比べる", w._compare.Content);
+            var lang = w.SettingsWindow().GetLogicalDescendants().OfType<ComboBox>().Single();
+            lang.SelectedIndex = 1;
+            Assert.Equal("Compare", w._compare.Content);
+            Assert.Contains("\"en\"", File.ReadAllText(t["settings.json"]));
+            Loc.Load();
+            Assert.False(Loc.Ja);
+        }
+        finally
+        {
+            Loc.Set(true);
+            Environment.SetEnvironmentVariable("RENNOBEX_SETTINGS", null);
+        }
+        return Task.CompletedTask;
+    });
+}
