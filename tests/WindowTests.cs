@@ -101,6 +101,11 @@ public class WindowTests
         var view = Assert.IsType<TableDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
         await Until(() => view._list.ItemCount == 3);
         Assert.NotEqual(Avalonia.Media.Brushes.Red, w._status.Foreground);
+
+        // キーが無ければテキストとして比べ、テキストの画面で開く。
+        w._key.Text = "";
+        await w.CompareAsync();
+        Assert.IsType<TextDiffView>(((TabItem)w._tabs.Items[1]!).Content);
         w.CloseAll();
     });
 

@@ -220,7 +220,7 @@ public sealed class MainWindow : Window
         Control view = pkg.Mode switch
         {
             "folder" => new FolderDiffView(pkg, (o, n) => _ = CompareAsync(o, n, folders: false)),
-            // TODO(issue 8): "text" => new Views.TextDiffView(pkg) — branch view を merge したら入れる。
+            "text" => new TextDiffView(pkg),
             _ => new TableDiffView(pkg, Status),
         };
         var tab = new TabItem { Content = view };
