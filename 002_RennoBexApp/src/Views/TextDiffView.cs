@@ -217,10 +217,10 @@ public sealed class TextDiffView : DockPanel, IResultView
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     TextAlignment = i % 2 == 0 ? TextAlignment.Right : TextAlignment.Left,
-                    Foreground = i % 2 == 0 ? Palette.Muted : null,
                     Margin = new Thickness(4, 0),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
+                if (i % 2 == 0) t.Foreground = Palette.Muted;
                 SetColumn(t, i);
                 Children.Add(t);
             }
