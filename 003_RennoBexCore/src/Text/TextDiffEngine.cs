@@ -159,11 +159,14 @@ public sealed class TextDiffEngine(TextDiffOptions o)
         return true;
     }
 
-    /// <summary>旧の n 行と新の m 行を Myers でそろえて出す。編集が多すぎれば全体を 1 つの置き換えにする。</summary>
+    /// <summary>
+    /// 旧の n 行と新の m 行を Myers でそろえて出す。編集が MaxEditsPerSegment を超えれば、範囲ごと 1 つの
+    /// 置き換えにする（Fallbacks に数える）。
+    /// </summary>
     private void Align(List<ulong> ha, int n, List<ulong> hb, int m)
     {
         var runs = Myers.Diff(n, m, (x, y) => ha[x] == hb[y], o.MaxEditsPerSegment);
-        if (runs == null) { Change(n, m); return; }
+        if (runs == null) { _r.Fallbacks++; Change(n, m); return; }
         int del = 0, ins = 0;
         foreach (var run in runs)
         {
