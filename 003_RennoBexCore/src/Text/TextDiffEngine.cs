@@ -28,8 +28,8 @@ public sealed class TextDiffEngine(TextDiffOptions o)
         var r = _r = new TextDiffResult();
         _sink = sink;
         _inChange = false;
-        var ea = Detect(a, out int bomA);
-        var eb = Detect(b, out int bomB);
+        using var fa = Open(a, out var ea);
+        using var fb = Open(b, out var eb);
         // 同じ ASCII 互換の符号化ならバイトのまま比べる。違えば UTF-8 でない側を UTF-8 に写す
         bool same = ea == eb && TextEncodings.IsAsciiCompatible(ea);
         r.OldRaw = same || ea == FileEncoding.Utf8;
@@ -38,8 +38,8 @@ public sealed class TextDiffEngine(TextDiffOptions o)
         r.OldEncoding = TextEncodings.Name(ea);
         r.NewEncoding = TextEncodings.Name(eb);
 
-        using var sa = OpenLines(a, ea, bomA, r.OldRaw);
-        using var sb = OpenLines(b, eb, bomB, r.NewRaw);
+        using var sa = r.OldRaw ? fa : Encoding.CreateTranscodingStream(fa, TextEncodings.Get(ea), new UTF8Encoding(false));
+        using var sb = r.NewRaw ? fb : Encoding.CreateTranscodingStream(fb, TextEncodings.Get(eb), new UTF8Encoding(false));
         using var cts = new CancellationTokenSource();
         var qa = new BlockingCollection<LineChunk>(2);
         var qb = new BlockingCollection<LineChunk>(2);
@@ -86,26 +86,25 @@ public sealed class TextDiffEngine(TextDiffOptions o)
         return r;
     }
 
-    /// <summary>指定がなければ先頭で符号化を当てる。bom は飛ばすバイト数。</summary>
-    private static FileEncoding Detect(TextSource s, out int bom)
+    /// <summary>開いて、指定がなければ先頭で符号化を当て、BOM の後ろに置いて返す。
+    /// 戻せない流れ（包みの中身）だけ開き直す（Office の文章などを 2 度起こさない）。</summary>
+    private static Stream Open(TextSource s, out FileEncoding enc)
     {
         var head = new byte[s.Encoding is null ? 1 << 20 : 3];
-        int n;
-        using (var st = s.Open()) n = st.ReadAtLeast(head, head.Length, false);
+        var st = s.Open();
+        int n = st.ReadAtLeast(head, head.Length, false), bom;
         if (s.Encoding is { } e)
         {
             var bb = TextEncodings.Bom(e, 1);
             bom = head.AsSpan(0, n).StartsWith(bb) ? bb.Length : 0;
-            return e;
+            enc = e;
         }
-        return TextEncodings.Detect(head.AsSpan(0, n), n < head.Length, out bom);
-    }
-
-    private static Stream OpenLines(TextSource s, FileEncoding e, int bom, bool raw)
-    {
-        var st = s.Open();
+        else enc = TextEncodings.Detect(head.AsSpan(0, n), n < head.Length, out bom);
+        if (st.CanSeek) { st.Position = bom; return st; }
+        st.Dispose();
+        st = s.Open();
         st.ReadExactly(new byte[bom]);
-        return raw ? st : Encoding.CreateTranscodingStream(st, TextEncodings.Get(e), new UTF8Encoding(false));
+        return st;
     }
 
     // 小さいファイルに大きな読み込み単位を取らない
