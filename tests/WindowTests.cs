@@ -56,26 +56,31 @@ public class WindowTests
     });
 
     [Fact]
-    public Task FolderResult_DoubleClickOnDifferentRow_OpensPairTab() => Headless.Run(async () =>
+    public Task FolderResult_DoubleClickOnDifferentRow_OpensPairWithResultsSettings() => Headless.Run(async () =>
     {
         using var t = new Temp();
         Directory.CreateDirectory(t["o"]); Directory.CreateDirectory(t["n"]);
         t.Write("o/x.csv", Old); t.Write("n/x.csv", New);
         t.Write("o/s.csv", Old); t.Write("n/s.csv", Old);
-        Assert.Equal(1, Cli.Run(t["o"], t["n"], "-result", t["res"]).Code);
+        t.Write("o/t.txt", "a\nb\n"); t.Write("n/t.txt", "a\nB\n");
+        Assert.Equal(1, Cli.Run(t["o"], t["n"], "-key", "id", "-i", "-result", t["res"]).Code);
         var w = new MainWindow();
-        w._key.Text = "id";   // 組はパネルの条件で比べる（表として）
+        w._key.Text = "id";   // パネルの条件ではなく、フォルダの結果の条件（-key id -i）で比べる
         w.OpenResult(t["res"]);
         var view = Assert.IsType<FolderDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
-        await Until(() => view._list.ItemCount == 1);   // 既定は違いだけ
+        await Until(() => view._list.ItemCount == 2);   // 既定は違いだけ
 
-        view._list.SelectedIndex = 0;
-        view._list.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
-        await Until(() => w._tabs.ItemCount == 2);
-        var pair = (TabItem)w._tabs.Items[1]!;
-        Assert.Equal("x.csv ↔ x.csv", Header(pair));
-        var table = Assert.IsType<TableDiffView>(pair.Content);
+        for (var i = 0; i < 2; i++)
+        {
+            view._list.SelectedIndex = i;
+            view._list.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+            await Until(() => w._tabs.ItemCount == i + 2);
+        }
+        var tabs = w._tabs.Items.OfType<TabItem>().Skip(1).ToDictionary(Header, p => p.Content);
+        var table = Assert.IsType<TableDiffView>(tabs["x.csv ↔ x.csv"]);   // 表はキーで
         await Until(() => table._list.ItemCount == 3);
+        var text = Assert.IsType<TextDiffView>(tabs["t.txt ↔ t.txt"]);     // テキストはキー無しで、-i が効いて同じ
+        await Until(() => text._summary.Text == Loc.F("TextSame", 2));
         w.CloseAll();
     });
 

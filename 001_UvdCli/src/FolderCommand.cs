@@ -83,7 +83,7 @@ static class FolderCommand
                     // A table CSV is written only when keys are given, the old file looks like a
                     // table or is Excel, and it is not flagged IsOffice. Everything else gets a
                     // line diff.
-                    var tableTable = a.Keys.Count > 0 && (oldF.LooksTable || oldF.Office == UwView.Core.OfficeKind.Excel) && !oldF.IsOffice;
+                    var tableTable = a.Keys.Count > 0 && oldF.KeyedAsTable;
                     // The detail path mirrors the relative path with an added extension, for
                     // example a/b.txt becomes a/b.txt.diff.
                     var outp = Path.Combine(a.DetailDir, e.RelPath + (tableTable ? ".csv" : ".diff"));

@@ -179,14 +179,8 @@ public sealed class MainWindow : Window
     {
         var (o, n) = (_old.Text?.Trim() ?? "", _new.Text?.Trim() ?? "");
         if (o.Length == 0 || n.Length == 0) { Status(Loc.T("NeedBoth"), true); return Task.CompletedTask; }
-        return CompareAsync(o, n, _include.IsEnabled);
-    }
-
-    /// <summary>uvd を同じプロセスで走らせ、書いた結果を新しいタブで開く（フォルダの「違う」の組もここを通る）。</summary>
-    async Task CompareAsync(string oldPath, string newPath, bool folders)
-    {
-        var dir = ResultPackage.NewFolder();
-        var args = new List<string> { oldPath, newPath };
+        var folders = _include.IsEnabled;
+        var args = new List<string> { o, n };
         if (_key.Text?.Trim() is { Length: > 0 } key) { args.Add("-key"); args.Add(key); }
         if (_b.IsChecked == true) args.Add("-b");
         if (_w.IsChecked == true) args.Add("-w");
@@ -194,6 +188,30 @@ public sealed class MainWindow : Window
         if (_unordered.IsChecked == true) args.Add("-unordered");
         if (folders && _include.Text?.Trim() is { Length: > 0 } inc) { args.Add("-include"); args.Add(inc); }
         if (folders && _exclude.Text?.Trim() is { Length: > 0 } exc) { args.Add("-exclude"); args.Add(exc); }
+        return CompareAsync(args);
+    }
+
+    /// <summary>フォルダの結果の「違う」の組は、パネルでなくその結果を作った条件で比べる。
+    /// キーは uvd の -detail が表として比べる組にだけ渡す。</summary>
+    static List<string> PairArgs(ResultPackage pkg, string oldPath, string newPath)
+    {
+        var args = new List<string> { oldPath, newPath };
+        if (pkg.Keys.Count > 0 && InputFile.Probe(oldPath).KeyedAsTable) { args.Add("-key"); args.Add(string.Join(",", pkg.Keys)); }
+        if (pkg.IgnoreSpaceChange) args.Add("-b");
+        if (pkg.IgnoreAllSpace) args.Add("-w");
+        if (pkg.IgnoreCase) args.Add("-i");
+        if (pkg.StrictEol) args.Add("-strict-eol");
+        if (pkg.Delimiter != null) { args.Add("-d"); args.Add(pkg.Delimiter); }
+        if (!pkg.Quotes) { args.Add("-quote"); args.Add("off"); }
+        if (pkg.OldEncoding != null) { args.Add("-enc-old"); args.Add(pkg.OldEncoding); }
+        if (pkg.NewEncoding != null) { args.Add("-enc-new"); args.Add(pkg.NewEncoding); }
+        return args;
+    }
+
+    /// <summary>uvd を同じプロセスで走らせ、書いた結果を新しいタブで開く（フォルダの「違う」の組もここを通る）。</summary>
+    async Task CompareAsync(List<string> args)
+    {
+        var dir = ResultPackage.NewFolder();
         args.Add("-result"); args.Add(dir);
 
         Status(Loc.T("Comparing"), false);
@@ -219,7 +237,7 @@ public sealed class MainWindow : Window
         }
         Control view = pkg.Mode switch
         {
-            "folder" => new FolderDiffView(pkg, (o, n) => _ = CompareAsync(o, n, folders: false)),
+            "folder" => new FolderDiffView(pkg, (o, n) => _ = CompareAsync(PairArgs(pkg, o, n))),
             "text" => new TextDiffView(pkg),
             _ => new TableDiffView(pkg, Status),
         };

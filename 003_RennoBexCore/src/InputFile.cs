@@ -25,6 +25,9 @@ public sealed class InputFile
         get { var e = System.IO.Path.GetExtension(InnerName).ToLowerInvariant(); return e is ".csv" or ".tsv" or ".tab"; }
     }
 
+    /// <summary>キーが あるとき 表として 比べるか（フォルダの -detail と、画面で開く「違う」の組）。</summary>
+    public bool KeyedAsTable => (LooksTable || Office == OfficeKind.Excel) && !IsOffice;
+
     /// <summary>中身がなんであるかの 表示名（ファイル欄に出す）。</summary>
     public string KindName =>
         IsOffice ? Office switch { OfficeKind.Word => "Word", OfficeKind.Excel => "Excel", _ => "PDF" }
