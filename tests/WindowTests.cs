@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using RennoBex.App;
@@ -115,7 +117,7 @@ public class WindowTests
     });
 
     [Fact]
-    public Task Language_SwitchRelabels_AndIsKeptInSettings() => Headless.Run(() =>
+    public Task Language_SwitchFromSettingsOrLangBox_Relabels_AndIsKeptInSettings() => Headless.Run(() =>
     {
         using var t = new Temp();
         Environment.SetEnvironmentVariable("RENNOBEX_SETTINGS", t.Dir);
@@ -130,6 +132,14 @@ public class WindowTests
             Assert.Contains("\"en\"", File.ReadAllText(t["settings.json"]));
             Loc.Load();
             Assert.False(Loc.Ja);
+
+            // 主画面の言語の箱は設定… での切り替えに従い、箱からも切り替えられる。
+            Assert.Equal(1, w._lang.SelectedIndex);
+            w._lang.SelectedIndex = 0;
+            Assert.True(Loc.Ja);
+            Assert.Equal("比べる", w._compare.Content);
+            Assert.Equal(0, lang.SelectedIndex);
+            Assert.Contains("\"ja\"", File.ReadAllText(t["settings.json"]));
         }
         finally
         {
@@ -137,5 +147,34 @@ public class WindowTests
             Environment.SetEnvironmentVariable("RENNOBEX_SETTINGS", null);
         }
         return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task Drop_TwoPathsFillOldAndNew_OneFillsTheBoxItFallsOn() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        var (o, n) = (t.Write("old.csv", Old), t.Write("new.csv", New));
+        var w = new MainWindow();
+        w.Show();
+        async Task<IDataTransfer> files(params string[] paths)
+        {
+            var d = new DataTransfer();
+            foreach (var p in paths)
+                d.Add(DataTransferItem.CreateFile(File.Exists(p) ? (await w.StorageProvider.TryGetFileFromPathAsync(new Uri(p)))!
+                                                                  : (await w.StorageProvider.TryGetFolderFromPathAsync(new Uri(p)))!));
+            return d;
+        }
+        void drop(Visual at, IDataTransfer d)
+        {
+            var p = at.TranslatePoint(new Point(5, 5), w)!.Value;
+            w.DragDrop(p, Avalonia.Input.Raw.RawDragEventType.DragEnter, d, DragDropEffects.Copy, RawInputModifiers.None);
+            w.DragDrop(p, Avalonia.Input.Raw.RawDragEventType.Drop, d, DragDropEffects.Copy, RawInputModifiers.None);
+        }
+        drop(w._tabs, await files(o, n));
+        Assert.Equal((o, n), (w._old.Text, w._new.Text));
+        drop(w._new, await files(t.Dir));
+        Assert.Equal((o, t.Dir), (w._old.Text, w._new.Text));
+        Assert.Empty(w._tabs.Items);
+        w.Close();
     });
 }

@@ -1,10 +1,12 @@
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using RennoBex.App.Views;
 using RennoBex.Core;
 
@@ -17,6 +19,7 @@ public sealed class MainWindow : Window
     readonly MenuItem _fileMenu = new(), _openOld = new(), _openNew = new(), _closeTab = new(), _closeAll = new(), _quit = new();
     readonly MenuItem _compareMenu = new(), _openResult = new(), _settings = new();
     readonly MenuItem _helpMenu = new(), _howTo = new(), _news = new(), _support = new(), _about = new();
+    internal readonly ComboBox _lang = LangBox(120);
 
     // ---- compare panel ----
     readonly TextBlock _oldLabel = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
@@ -47,6 +50,9 @@ public sealed class MainWindow : Window
         _helpMenu.Items.Add(_howTo); _helpMenu.Items.Add(_news); _helpMenu.Items.Add(_support);
         _helpMenu.Items.Add(new Separator()); _helpMenu.Items.Add(_about);
         var menu = new Menu { Items = { _fileMenu, _compareMenu, _settings, _helpMenu } };
+        // 言語の箱はメニューの行の右端に置く。
+        DockPanel.SetDock(_lang, Dock.Right);
+        var menuRow = new DockPanel { Children = { _lang, menu } };
 
         _openOld.Click += async (_, _) => await PickAsync(_old, folder: false);
         _openNew.Click += async (_, _) => await PickAsync(_new, folder: false);
@@ -77,11 +83,14 @@ public sealed class MainWindow : Window
         var panel = new StackPanel { Margin = new Thickness(8, 6), Children = { paths, options, folders } };
 
         var root = new DockPanel();
-        DockPanel.SetDock(menu, Dock.Top); root.Children.Add(menu);
+        DockPanel.SetDock(menuRow, Dock.Top); root.Children.Add(menuRow);
         DockPanel.SetDock(panel, Dock.Top); root.Children.Add(panel);
         DockPanel.SetDock(_status, Dock.Bottom); root.Children.Add(_status);
         root.Children.Add(_tabs);
         Content = root;
+        // 落としたファイル・フォルダのパスを旧・新へ入れる（比べるのは「比べる」を押してから）。
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DropEvent, (_, e) => Drop(e));
 
         Texts();
         Loc.Changed += Texts;
@@ -114,6 +123,8 @@ public sealed class MainWindow : Window
         _news.Header = Loc.T("HelpNews");
         _support.Header = Loc.T("HelpSupport");
         _about.Header = Loc.T("AppAbout");
+        LangTexts(_lang);
+        ToolTip.SetTip(_lang, Loc.T("TipLangBox"));
 
         _oldLabel.Text = Loc.T("Old");
         _newLabel.Text = Loc.T("New");
@@ -147,6 +158,15 @@ public sealed class MainWindow : Window
         ToolTip.SetTip(_exclude, Loc.T(on ? "TipExclude" : "TipFolderOnly"));
         ToolTip.SetShowOnDisabled(_include, true);
         ToolTip.SetShowOnDisabled(_exclude, true);
+    }
+
+    /// <summary>落とされたパス: 2 つなら旧・新へその順に、1 つなら落とした先の旧か新の箱へ。</summary>
+    void Drop(DragEventArgs e)
+    {
+        var paths = e.DataTransfer.TryGetFiles()?.Select(f => f.TryGetLocalPath()).OfType<string>().ToArray() ?? [];
+        if (paths.Length == 2) (_old.Text, _new.Text) = (paths[0], paths[1]);
+        else if (paths.Length == 1 && (e.Source as Visual)?.FindAncestorOfType<TextBox>(includeSelf: true) is { } box && (box == _old || box == _new))
+            box.Text = paths[0];
     }
 
     /// <summary>状態の行に出す（誤りは赤）。</summary>
@@ -272,7 +292,7 @@ public sealed class MainWindow : Window
     internal Window SettingsWindow()
     {
         var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        var lang = new ComboBox { Width = 180 };
+        var lang = LangBox(180);
         var close = new Button { HorizontalAlignment = HorizontalAlignment.Right };
         var w = new Window
         {
@@ -288,18 +308,33 @@ public sealed class MainWindow : Window
         {
             w.Title = Loc.T("SettingsTitle");
             label.Text = Loc.T("Language");
-            lang.ItemsSource = new[] { Loc.T("LangJa"), Loc.T("LangEn") };
-            lang.SelectedIndex = Loc.Ja ? 0 : 1;
+            LangTexts(lang);
             ToolTip.SetTip(lang, Loc.T("TipLanguage"));
             close.Content = Loc.T("Close");
         }
         texts();
-        // Relabeling resets SelectedIndex; Set with the current value does nothing.
-        lang.SelectionChanged += (_, _) => { if (lang.SelectedIndex >= 0) Loc.Set(lang.SelectedIndex == 0); };
         Loc.Changed += texts;
         w.Closed += (_, _) => Loc.Changed -= texts;
         close.Click += (_, _) => w.Close();
         return w;
+    }
+
+    /// <summary>言語の箱（設定… と主画面）。選ぶと Loc.Set が切り替えて保存する。</summary>
+    static ComboBox LangBox(double width)
+    {
+        var lang = new ComboBox { Width = width };
+        // Relabeling resets SelectedIndex; Set with the current value does nothing.
+        lang.SelectionChanged += (_, _) => { if (lang.SelectedIndex >= 0) Loc.Set(lang.SelectedIndex == 0); };
+        return lang;
+    }
+
+    /// <summary>言語の箱の選択肢を表示中の言語で入れ直し、今の言語を選ぶ。</summary>
+    static void LangTexts(ComboBox lang)
+    {
+        // New item objects each time: with plain strings, "English" is in both lists, so a box that
+        // showed it would select it again in the new list and switch back to English.
+        lang.ItemsSource = new[] { new ComboBoxItem { Content = Loc.T("LangJa") }, new ComboBoxItem { Content = Loc.T("LangEn") } };
+        lang.SelectedIndex = Loc.Ja ? 0 : 1;
     }
 
     /// <summary>RennoBex について: 説明と、案内のページへのリンク。</summary>
