@@ -177,4 +177,25 @@ public class WindowTests
         Assert.Empty(w._tabs.Items);
         w.Close();
     });
+
+    [Fact]
+    public Task CommandLine_CompareOpensTab_ErrorShownInRed() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        var (o, n) = (t.Write("old file.csv", Old), t.Write("new.csv", New));
+        var w = new MainWindow();
+        var c = new CommandLineWindow(w);
+        await c.RunAsync($"uvd \"{o}\" {n} -key id -open");
+        var view = Assert.IsType<TableDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
+        await Until(() => view._list.ItemCount == 3);
+        Assert.Contains("追加 1／削除 1／変更 1 行", c._output.Text);
+        Assert.EndsWith("exit 1", c._output.Text);
+
+        // uvd の誤りは赤で見せ、タブは開かない。
+        await c.RunAsync($"{n} -zzz");
+        Assert.StartsWith("uvd: 知らないオプション: -zzz", c._output.Text);
+        Assert.Equal(Avalonia.Media.Brushes.Red, c._output.Foreground);
+        Assert.Single(w._tabs.Items);
+        w.CloseAll();
+    });
 }

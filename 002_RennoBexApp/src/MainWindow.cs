@@ -17,7 +17,7 @@ public sealed class MainWindow : Window
 {
     // ---- menus ----
     readonly MenuItem _fileMenu = new(), _openOld = new(), _openNew = new(), _closeTab = new(), _closeAll = new(), _quit = new();
-    readonly MenuItem _compareMenu = new(), _openResult = new(), _settings = new();
+    readonly MenuItem _compareMenu = new(), _cmd = new(), _openResult = new(), _settings = new();
     readonly MenuItem _helpMenu = new(), _howTo = new(), _news = new(), _support = new(), _about = new();
     internal readonly ComboBox _lang = LangBox(120);
 
@@ -46,7 +46,7 @@ public sealed class MainWindow : Window
         _fileMenu.Items.Add(_openOld); _fileMenu.Items.Add(_openNew); _fileMenu.Items.Add(new Separator());
         _fileMenu.Items.Add(_closeTab); _fileMenu.Items.Add(_closeAll); _fileMenu.Items.Add(new Separator());
         _fileMenu.Items.Add(_quit);
-        _compareMenu.Items.Add(_openResult);
+        _compareMenu.Items.Add(_cmd); _compareMenu.Items.Add(_openResult);
         _helpMenu.Items.Add(_howTo); _helpMenu.Items.Add(_news); _helpMenu.Items.Add(_support);
         _helpMenu.Items.Add(new Separator()); _helpMenu.Items.Add(_about);
         var menu = new Menu { Items = { _fileMenu, _compareMenu, _settings, _helpMenu } };
@@ -59,6 +59,7 @@ public sealed class MainWindow : Window
         _closeTab.Click += (_, _) => { if (_tabs.SelectedItem is TabItem t) CloseTab(t); };
         _closeAll.Click += (_, _) => CloseAll();
         _quit.Click += (_, _) => Close();
+        _cmd.Click += (_, _) => new CommandLineWindow(this).Show(this);
         _openResult.Click += async (_, _) => await OpenResultAsync();
         _settings.Click += async (_, _) => await SettingsWindow().ShowDialog(this);
         _howTo.Click += (_, _) => Links.Open(Links.HowTo);
@@ -116,6 +117,7 @@ public sealed class MainWindow : Window
         _closeAll.Header = Loc.T("CloseAll");
         _quit.Header = Loc.T("Quit");
         _compareMenu.Header = Loc.T("CompareMenu");
+        _cmd.Header = Loc.T("CmdMenu");
         _openResult.Header = Loc.T("OpenResult");
         _settings.Header = Loc.T("AppSettings");
         _helpMenu.Header = Loc.T("HelpMenu");
