@@ -198,4 +198,33 @@ public class WindowTests
         Assert.Single(w._tabs.Items);
         w.CloseAll();
     });
+
+    [Fact]
+    public Task CliSetup_ReplacesAnotherUvd_ThenRecognisesItsOwnLinkAndRemovesIt() => Headless.Run(async () =>
+    {
+        using var t = new Temp();
+        var w = new MainWindow();
+        w.Show();
+        var setup = new CliSetup(t.Dir);
+        async Task click(string key)
+        {
+            await Until(() => w.OwnedWindows.Count == 1 && w.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Any(b => (string?)b.Content == Loc.T(key)));
+            w.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == Loc.T(key))
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        }
+
+        t.Write("uvd", "別の uvd");   // 別の uvd があれば置き換えを尋ねる
+        var run = setup.RunAsync(w);
+        await click("CliReplace");
+        await click("Ok");
+        await run;
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "uvd"), new FileInfo(t["uvd"]).LinkTarget);
+
+        run = setup.RunAsync(w);      // このアプリの uvd なら登録し直すか解除するかを尋ねる
+        await click("CliRemove");
+        await click("Ok");
+        await run;
+        Assert.False(File.Exists(t["uvd"]));
+        w.Close();
+    });
 }

@@ -18,7 +18,7 @@ public sealed class MainWindow : Window
     // ---- menus ----
     readonly MenuItem _fileMenu = new(), _openOld = new(), _openNew = new(), _closeTab = new(), _closeAll = new(), _quit = new();
     readonly MenuItem _compareMenu = new(), _cmd = new(), _openResult = new(), _settings = new();
-    readonly MenuItem _helpMenu = new(), _howTo = new(), _news = new(), _support = new(), _about = new();
+    readonly MenuItem _helpMenu = new(), _howTo = new(), _news = new(), _support = new(), _cliSetup = new(), _about = new();
     internal readonly ComboBox _lang = LangBox(120);
 
     // ---- compare panel ----
@@ -47,7 +47,7 @@ public sealed class MainWindow : Window
         _fileMenu.Items.Add(_closeTab); _fileMenu.Items.Add(_closeAll); _fileMenu.Items.Add(new Separator());
         _fileMenu.Items.Add(_quit);
         _compareMenu.Items.Add(_cmd); _compareMenu.Items.Add(_openResult);
-        _helpMenu.Items.Add(_howTo); _helpMenu.Items.Add(_news); _helpMenu.Items.Add(_support);
+        _helpMenu.Items.Add(_howTo); _helpMenu.Items.Add(_news); _helpMenu.Items.Add(_support); _helpMenu.Items.Add(_cliSetup);
         _helpMenu.Items.Add(new Separator()); _helpMenu.Items.Add(_about);
         var menu = new Menu { Items = { _fileMenu, _compareMenu, _settings, _helpMenu } };
         // 言語の箱はメニューの行の右端に置く。
@@ -65,6 +65,7 @@ public sealed class MainWindow : Window
         _howTo.Click += (_, _) => Links.Open(Links.HowTo);
         _news.Click += (_, _) => Links.Open(Links.News);
         _support.Click += (_, _) => Links.Open(Links.Support);
+        _cliSetup.Click += async (_, _) => await new CliSetup().RunAsync(this);
         _about.Click += async (_, _) => await AboutWindow().ShowDialog(this);
 
         _oldFile.Click += async (_, _) => await PickAsync(_old, folder: false);
@@ -124,6 +125,7 @@ public sealed class MainWindow : Window
         _howTo.Header = Loc.T("HelpHowTo");
         _news.Header = Loc.T("HelpNews");
         _support.Header = Loc.T("HelpSupport");
+        _cliSetup.Header = Loc.T("CliCommandMenu");
         _about.Header = Loc.T("AppAbout");
         LangTexts(_lang);
         ToolTip.SetTip(_lang, Loc.T("TipLangBox"));
