@@ -66,6 +66,15 @@ public class CliTests
         var (code, output, _) = Cli.Run("apply", o, n, t["bad.csv"], "-o", t["r2.csv"], "-d", ";", "-q");
         Assert.Equal(1, code);
         Assert.Contains("旧値が違う 1", output);
+
+        // -quote off: 区切りの違う新から足す行に、旧の区切りを含む値があれば書かずに止める（列がずれない）。
+        var tn = t.Write("n.tsv", "id\tname\n1\ta\n5\tx,y\n");
+        var to = t.Write("o2.csv", "id,name\n1,a\n");
+        Assert.Equal(1, Cli.Run(to, tn, "-key", "id", "-quote", "off", "-o", t["d2.csv"], "-q").Code);
+        var (code2, _, err2) = Cli.Run("apply", to, tn, t["d2.csv"], "-o", t["r3.csv"], "-quote", "off", "-q");
+        Assert.Equal(2, code2);
+        Assert.Contains("区切りや改行を含む値を書けません", err2);
+        Assert.False(File.Exists(t["r3.csv"]));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 				bool top=true;
 				while(old.Next(out var row,out var term))
 				{
-					tv=term.Length>0;
+					bool was=tv;tv=term.Length>0;
 					if(top||row.Length==0)  // 見出しと空行はそのまま写す
 					{
 						if(row.Length>0)top=false;
@@ -95,7 +95,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 					var entry=changes.Count==0?null:changes.Find(HashRowKey(row,fo.Delimiter,keyO,_o.Quotes,ib,caO),row,fo.Delimiter,keyO,_o.Quotes,ib,caO);
 					if(entry==null){res.KeptRows++;buf.Write(row);buf.Write(term);FlushIfBig();continue;}
 					entry.Found=true;
-					if(entry.Delete)res.DeletedRows++;
+					if(entry.Delete){res.DeletedRows++;tv=was;}   // 書かない行は、改行の有無を変えない
 					else
 					{
 						res.KeptRows++;
@@ -123,7 +123,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 					entry.Found=true;
 					if(!tv){buf.Write(fo.NewLine);tv=true;}
 					if(samecol){buf.Write(row);}
-					else if(!WriteConvertedRow(buf,row,fn,fo,mapN,encN,encO,nf2,ib))
+					else if(!WriteConvertedRow(buf,row,fn,fo,mapN,encN,encO,nf2,ib,entry.KeyText))
 					{
 						res.Unencodable++;
 						Problem(res,$"追加 {entry.KeyText}: 新の行に旧の文字コード（{res.OldEncoding}）で書けない文字があるため足さなかった");
@@ -201,7 +201,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 	// 足す行は、新の列を旧の列順に並べてから、旧の文字コードに直して足す
 	// 旧に無い列は空にする。旧の文字コードで書けない文字があるときは足さない
 	// 変換に成功したらtrue
-	private bool WriteConvertedRow(ArrayBufferWriter<byte> w,ReadOnlySpan<byte> row,CsvFile fn,CsvFile fo,int[] map,Encoding encN,Encoding encO,List<CsvBytes.Field> nf,byte[] ib)
+	private bool WriteConvertedRow(ArrayBufferWriter<byte> w,ReadOnlySpan<byte> row,CsvFile fn,CsvFile fo,int[] map,Encoding encN,Encoding encO,List<CsvBytes.Field> nf,byte[] ib,string keyText)
 	{
 		CsvBytes.Split(row,fn.Delimiter,nf,_o.Quotes);
 		var vals=new byte[map.Length][];
@@ -220,6 +220,8 @@ public sealed class ApplyEngine(ApplyOptions o)
 		for(int i=0;i<vals.Length;i++)
 		{
 			if(i>0)WriteByte(w,fo.Delimiter);
+			if(!_o.Quotes&&(vals[i].AsSpan().IndexOf(fo.Delimiter)>=0||vals[i].AsSpan().IndexOfAny((byte)'\r',(byte)'\n')>=0))
+				throw new InvalidDataException($"追加 {keyText}: 引用符を使わない設定（-quote off）では、区切りや改行を含む値を書けません");
 			if(_o.Quotes)CsvBytes.WriteField(w,vals[i],fo.Delimiter,false);else w.Write(vals[i]);
 		}
 		return true;

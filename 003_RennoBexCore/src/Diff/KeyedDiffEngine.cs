@@ -261,7 +261,9 @@ public sealed class KeyedDiffEngine
         // ---- シャードの仕上げと重複キーの集計を、ワーカーごとに並列で行う。
         var matchSw = Stopwatch.StartNew();
         ConcurrentBag<ulong> dupExamples = []; long oldDup = 0, newDup = 0, keyLogDisk = 0;
-        Parallel.ForEach(_workers, new ParallelOptions { MaxDegreeOfParallelism = workers }, w =>
+        // The monitor is stopped in finally, so a failure here does not leave it waiting on a
+        // disposed event; the failure is reported like one in the read step above.
+        try { Parallel.ForEach(_workers, new ParallelOptions { MaxDegreeOfParallelism = workers }, w =>
         {
             foreach (int s in w.Shards)
             {
@@ -278,9 +280,9 @@ public sealed class KeyedDiffEngine
                 Interlocked.Add(ref newDup, Shard.CountDuplicates(newKeys, newCount, examples));
                 foreach (ulong e in examples) dupExamples.Add(e);
             }
-        });
-        monitorStop.Set();
-        monitor.Join();
+        }); }
+        catch (AggregateException ex) { throw new InvalidOperationException($"照合に失敗しました: {ex.InnerException!.Message}", ex.InnerException); }
+        finally { monitorStop.Set(); monitor.Join(); }
 
         // ---- 出力。 ヘッダに続けて各ワーカーの結果をつなぐ。
         if (_o.OutPath != null)

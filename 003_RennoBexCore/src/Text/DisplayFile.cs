@@ -46,19 +46,23 @@ public sealed class DisplayFile
         {
             // 中身の文章はメモリに持たず一時ファイルへ書き出して、パスで開く経路に流す
             work = System.IO.Path.Combine(tempDir, $"view-{Guid.NewGuid():N}.txt");
-            using (var src = probe.IsOffice
-                       ? OfficeText.OpenStream(path, probe.Office!, raw)
-                       : probe.OpenContent())
-            using (var dst = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None,
-                                            1 << 20))
+            try
             {
-                // isTemp is set only after the copy, so a failed copy leaves the path flag
-                // unchanged.
-                src.CopyTo(dst, 1 << 20);
-                isTemp = true;
-                if (probe.IsOffice)
-                    encoding = FileEncoding.Utf8; // 書き出した一時ファイルは UTF-8
+                using (var src = probe.IsOffice
+                           ? OfficeText.OpenStream(path, probe.Office!, raw)
+                           : probe.OpenContent())
+                using (var dst = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+                                                1 << 20))
+                {
+                    // isTemp is set only after the copy; a failed copy deletes the partly written
+                    // file below.
+                    src.CopyTo(dst, 1 << 20);
+                    isTemp = true;
+                    if (probe.IsOffice)
+                        encoding = FileEncoding.Utf8; // 書き出した一時ファイルは UTF-8
+                }
             }
+            catch { File.Delete(work); throw; }
         }
 
         // Detection looks at the first 1 MB; when the read falls short of that, the whole file was
@@ -82,8 +86,9 @@ public sealed class DisplayFile
         {
             // UTF-16 は作業用の UTF-8 に写してから引く。1 バイトの探索はここでは使えない
             var tmp = System.IO.Path.Combine(tempDir, $"view-{Guid.NewGuid():N}.txt");
-            using (var fs = new FileStream(work, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            try
             {
+                using var fs = new FileStream(work, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 // The BOM is skipped so it is not copied into the UTF-8 output.
                 fs.Position = bom;
                 using var tr = System.Text.Encoding.CreateTranscodingStream(fs, TextEncodings.Get(enc),
@@ -91,6 +96,8 @@ public sealed class DisplayFile
                 using var dst = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20);
                 tr.CopyTo(dst, 1 << 20);
             }
+            // 写し損ねたら、書きかけの写しと、前の一時ファイルを消す
+            catch { File.Delete(tmp); if (isTemp) File.Delete(work); throw; }
             // The earlier temporary file is deleted because only the UTF-8 copy is used from here
             // on.
             if (isTemp) File.Delete(work);
@@ -101,7 +108,10 @@ public sealed class DisplayFile
             bom = 0;
         }
 
-        var index = LineIndex.Build(work, bom, progress, ct);
+        LineIndex index;
+        // 取り消されたり読めなかったりしたら、一時ファイルを消してから知らせる
+        try { index = LineIndex.Build(work, bom, progress, ct); }
+        catch { if (isTemp) File.Delete(work); throw; }
         return new DisplayFile { Path = work, Offset = bom, Encoding = enc, Index = index, Temporary = isTemp };
     }
 }
