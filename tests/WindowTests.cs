@@ -55,6 +55,13 @@ public class WindowTests
         Assert.StartsWith(Loc.F("CannotLoadResult", ""), w._status.Text);
         Assert.Equal(Avalonia.Media.Brushes.Red, w._status.Foreground);
         Assert.Empty(w._tabs.Items);
+
+        // 差分のファイルが読めなければ、読み込み中のままにせず、その訳を出す。
+        File.Delete(t["res/diff.csv"]);
+        w.OpenResult(t["res"]);
+        var broken = Assert.IsType<TableDiffView>(Assert.IsType<TabItem>(Assert.Single(w._tabs.Items)).Content);
+        await Until(() => broken._summary.Text!.StartsWith(Loc.F("CannotRead", "")));
+        w.CloseAll();
     });
 
     [Fact]

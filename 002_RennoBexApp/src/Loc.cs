@@ -328,10 +328,10 @@ public static class Loc
                 // comes after the read is done and does not bound it.
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit(2000);
-                // Only the first quoted entry counts, which is the preferred language. "ja-JP" and
-                // "ja" both match, and output with no quote at all gives false.
-                var first = output.IndexOf('"');
-                return first >= 0 && output.AsSpan(first + 1).StartsWith("ja");
+                // Only the first entry after "(" counts, which is the preferred language. It is
+                // quoted ("ja-JP") or bare (ja), and both match; empty output gives false.
+                var first = output.IndexOf('(');
+                return output.AsSpan(first + 1).TrimStart().TrimStart('"').StartsWith("ja");
             }
             // Precedence follows the POSIX locale order: LC_ALL, then LC_MESSAGES, then LANG.
             // Empty values are skipped, and with none set the result is English.

@@ -124,7 +124,9 @@ public sealed class FolderDiffView : DockPanel, IResultView
     {
         if (_pkg.ResultFile == null) return;
         // Built off the UI thread; the await resumes on it, so Filter can touch the controls.
-        _index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile));
+        // A failure is shown in the summary, as the list stays empty.
+        try { _index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile)); }
+        catch (Exception ex) { _summary.Text = Loc.F("CannotRead", ex.Message); return; }
         Filter();
     }
 

@@ -35,6 +35,9 @@ public sealed class TableDiffView : DockPanel, IResultView
     FileStream _raw;
     readonly object _rawLock = new();
     string[] _header = [];
+    string _failure;
+    bool _released;
+    int _filterRun;
 
     static readonly string[] KindValues = ["すべて", "追加", "削除", "変更"];
     static readonly string[] KindKeys = ["All", "Added", "Deleted", "Changed"];
@@ -99,7 +102,7 @@ public sealed class TableDiffView : DockPanel, IResultView
         if (_head != null) ((TextBlock)_head.Children[0]).Text = Loc.T("Take");
         // Rebuilding the list makes the visible rows pick up the new language for the kind names.
         if (_index != null) { UpdateSummary(); _list.ItemsSource = MakeList(); }
-        else _summary.Text = Loc.T("Reading");
+        else _summary.Text = _failure != null ? Loc.F("CannotRead", _failure) : Loc.T("Reading");
     }
 
     // Only the bare column names are translated.
@@ -115,9 +118,17 @@ public sealed class TableDiffView : DockPanel, IResultView
         _summary.Text = Loc.T("Reading");
         // The index is built off the UI thread; every later member checks _index for null, so
         // actions taken while reading do nothing.
-        _index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile));
+        // A failure is shown in the summary instead of leaving the view on the reading message.
+        try
+        {
+            var index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile));
+            // A view released while reading opens no stream, which nothing would close.
+            if (_released) return;
+            _raw = index.OpenRaw();
+            _index = index;
+        }
+        catch (Exception ex) { _failure = ex.Message; Texts(); return; }
         _header = _index.Header;
-        _raw = _index.OpenRaw();
         // Every row starts accepted, so applying without ticking anything keeps all changes.
         _taken = Enumerable.Repeat(true, _index.Count).ToArray();
 
@@ -144,6 +155,8 @@ public sealed class TableDiffView : DockPanel, IResultView
     {
         lock (_rawLock)
         {
+            // A filter still running when the view is released finds the stream closed.
+            if (_released) return [];
             var raw = _index.RawRow(_raw, i);
             var fs = new List<CsvBytes.Field>();
             CsvBytes.Split(raw, (byte)',', fs, quotes: true);
@@ -182,7 +195,9 @@ public sealed class TableDiffView : DockPanel, IResultView
         var q = _search.Text?.Trim() ?? "";
         // The index is copied to a local so the worker keeps a fixed reference.
         var idx = _index;
-        _visible = await Task.Run(() =>
+        // Only the latest filter's rows are shown, so an older run finishing later is dropped.
+        var run = ++_filterRun;
+        var visible = await Task.Run(() =>
         {
             var list = new List<int>(idx.Count);
             for (var i = 0; i < idx.Count; i++)
@@ -195,6 +210,8 @@ public sealed class TableDiffView : DockPanel, IResultView
             }
             return list.ToArray();
         });
+        if (run != _filterRun) return;
+        _visible = visible;
         _list.ItemsSource = MakeList();
         UpdateSummary();
     }
@@ -353,6 +370,6 @@ public sealed class TableDiffView : DockPanel, IResultView
     {
         Loc.Changed -= Texts;
         // The lock waits for any read in progress before the stream is closed.
-        lock (_rawLock) { _raw?.Dispose(); }
+        lock (_rawLock) { _raw?.Dispose(); _released = true; }
     }
 }
