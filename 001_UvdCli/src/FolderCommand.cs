@@ -33,6 +33,14 @@ static class FolderCommand
         });
         // This ends the progress line, which used \r, so later output starts on a fresh line.
         if (!a.Quiet) Console.Error.WriteLine();  // 進み具合の行を終える
+        if (a.ResultDir != null)
+        {
+            // The default name is used only when -o was not given, so an explicit -o still wins
+            // inside the result folder.
+            // 既定の一覧の場所も、下の確かめに掛ける（比べたフォルダの中のファイルを上書きしない）。
+            a.OutPath ??= Path.Combine(a.ResultDir, "folder.csv");
+            a.NewResult("folder", a.OutPath);
+        }
         // 比べたフォルダの中の実ファイルには書かない（結果は、調べた場所と別にする）。
         OutputGuard.CheckAgainst(a.OutPath, "一覧（-o）", r.Entries.SelectMany(e => new[]
             { e.Kind == FolderEntryKind.OnlyNew ? null : Path.Combine(a.Positional[0], e.RelPath),
@@ -40,13 +48,6 @@ static class FolderCommand
         OutputGuard.CheckAgainst(a.JsonPath, "要約（-json）", r.Entries.SelectMany(e => new[]
             { e.Kind == FolderEntryKind.OnlyNew ? null : Path.Combine(a.Positional[0], e.RelPath),
               e.Kind == FolderEntryKind.OnlyOld ? null : Path.Combine(a.Positional[1], e.RelPath) }).OfType<string>());
-        if (a.ResultDir != null)
-        {
-            // The default name is used only when -o was not given, so an explicit -o still wins
-            // inside the result folder.
-            a.OutPath ??= Path.Combine(a.ResultDir, "folder.csv");
-            a.NewResult("folder", a.OutPath);
-        }
         if (a.OutPath != null)
         {
             using var file = OutputGuard.SafeFile.Create(a.OutPath, 1024 * 1024);

@@ -44,9 +44,11 @@ internal static class TextCommand
 
         if (a.OutPath == null)
         {
-            // Without an output file the engine still needs a sink; the recorder is used when a
-            // result package is wanted, otherwise the counting sink discards everything.
-            r = engine.Run(o, n, rec ?? (ITextDiffSink)new CountingSink());
+            // Without an output file the engine still needs a sink; the counting sink counts the
+            // hunks, and the recorder joins it when a result package is wanted.
+            var counter = new CountingSink(a.Context);
+            r = engine.Run(o, n, rec != null ? new TeeSink(counter, rec) : counter);
+            hunks = counter.Hunks;
         }
         else
         {
@@ -189,11 +191,20 @@ internal static class TextCommand
         }
     }
 
-    /// <summary>明細を出力しないとき（--no-output）の受け口。差分の数だけ数える</summary>
-    sealed class CountingSink : ITextDiffSink
+    /// <summary>明細を出力しないとき（--no-output）の受け口。差分の数だけ数える
+    /// （hunk の数。UnifiedDiffWriter と同じく、2×context 行より離れた変化は別の hunk）</summary>
+    sealed class CountingSink(int context) : ITextDiffSink
     {
-        public void Equal(TextDiffCursor a, TextDiffCursor b, int count) { }
-        public void Change(TextDiffCursor a, int del, TextDiffCursor b, int ins) { }
+        bool _open;
+        long _after;
+        public long Hunks { get; private set; }
+        public void Equal(TextDiffCursor a, TextDiffCursor b, int count) => _after += count;
+        public void Change(TextDiffCursor a, int del, TextDiffCursor b, int ins)
+        {
+            if (!_open || _after > 2L * context) Hunks++;
+            _open = true;
+            _after = 0;
+        }
         public void End(TextDiffCursor a, TextDiffCursor b) { }
     }
 }
