@@ -190,7 +190,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 			{
 				res.ChangedCells++;
 				bool q=have&&fields[i].Quoted;
-				if(!_o.Quotes&&(nv.AsSpan().IndexOf(fo.Delimiter)>=0||nv.AsSpan().IndexOfAny((byte)'\r',(byte)'\n')>=0))
+				if(!_o.Quotes&&HasDelimiterOrNewline(nv,fo.Delimiter))
 					throw new InvalidDataException($"変更 {keyText}: 引用符を使わない設定（-quote off）では、区切りや改行を含む値を書けません");
 				if(_o.Quotes)CsvBytes.WriteField(w,nv,fo.Delimiter,q);else w.Write(nv);
 			}
@@ -220,13 +220,15 @@ public sealed class ApplyEngine(ApplyOptions o)
 		for(int i=0;i<vals.Length;i++)
 		{
 			if(i>0)WriteByte(w,fo.Delimiter);
-			if(!_o.Quotes&&(vals[i].AsSpan().IndexOf(fo.Delimiter)>=0||vals[i].AsSpan().IndexOfAny((byte)'\r',(byte)'\n')>=0))
+			if(!_o.Quotes&&HasDelimiterOrNewline(vals[i],fo.Delimiter))
 				throw new InvalidDataException($"追加 {keyText}: 引用符を使わない設定（-quote off）では、区切りや改行を含む値を書けません");
 			if(_o.Quotes)CsvBytes.WriteField(w,vals[i],fo.Delimiter,false);else w.Write(vals[i]);
 		}
 		return true;
 	}
 	private static void WriteByte(ArrayBufferWriter<byte> w,byte b){w.GetSpan(1)[0]=b;w.Advance(1);}
+	// 引用符を使わない設定（-quote off）では書けない値か（区切りや改行を含む）
+	private static bool HasDelimiterOrNewline(ReadOnlySpan<byte> v,byte delim)=>v.IndexOf(delim)>=0||v.IndexOfAny((byte)'\r',(byte)'\n')>=0;
 
 	// 差分を読んで、旧への[キー→変更]と、足す行の[キー→行]に分ける。見出しから取ったキー列名を返す
 	private string[] ReadDiff(CsvFile fo,Encoding encO,Encoding encN,Lookup changes,Lookup adds,ApplyResult res)
