@@ -76,7 +76,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 		}
 		try
 		{
-			bool tv=true;                                  // これまで書いた行は、終わりの改行つきか（足す行の前を整えるため）
+			bool terminated=true;                          // これまで書いた行は、終わりの改行つきか（足す行の前を整えるため）
 			var nf=new List<CsvBytes.Field>();
 			using(var ro=RowReader.OpenWork(fo))
 			{
@@ -84,7 +84,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 				bool top=true;
 				while(old.Next(out var row,out var term))
 				{
-					bool was=tv;tv=term.Length>0;
+					bool wasTerminated=terminated;terminated=term.Length>0;
 					if(top||row.Length==0)  // 見出しと空行はそのまま写す
 					{
 						if(row.Length>0)top=false;
@@ -95,7 +95,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 					var entry=changes.Count==0?null:changes.Find(HashRowKey(row,fo.Delimiter,keyO,_o.Quotes,ib,caO),row,fo.Delimiter,keyO,_o.Quotes,ib,caO);
 					if(entry==null){res.KeptRows++;buf.Write(row);buf.Write(term);FlushIfBig();continue;}
 					entry.Found=true;
-					if(entry.Delete){res.DeletedRows++;tv=was;}   // 書かない行は、改行の有無を変えない
+					if(entry.Delete){res.DeletedRows++;terminated=wasTerminated;}   // 書かない行は、改行の有無を変えない
 					else
 					{
 						res.KeptRows++;
@@ -121,7 +121,7 @@ public sealed class ApplyEngine(ApplyOptions o)
 					var entry=adds.Find(HashRowKey(row,fn.Delimiter,keyN,_o.Quotes,ib,caN),row,fn.Delimiter,keyN,_o.Quotes,ib,caN);
 					if(entry==null)continue;  // 差分で追加とされていない行は足さない
 					entry.Found=true;
-					if(!tv){buf.Write(fo.NewLine);tv=true;}
+					if(!terminated){buf.Write(fo.NewLine);terminated=true;}
 					if(samecol){buf.Write(row);}
 					else if(!WriteConvertedRow(buf,row,fn,fo,mapN,encN,encO,nf2,ib,entry.KeyText))
 					{

@@ -86,8 +86,8 @@ public sealed class KeyedDiffEngine
 
         // ---- 双方のファイルを調べる。
         byte? forced = whole ? (byte)'\n' : _o.Delimiter;
-        var oldFile = new FileInfoX { File = CsvFile.Probe(_o.OldPath, _o.OldEncoding, forced, Quotes, whole, _o.OldOpen, _o.OldLength), Side = 0 };
-        var newFile = new FileInfoX { File = CsvFile.Probe(_o.NewPath, _o.NewEncoding, forced, Quotes, whole, _o.NewOpen, _o.NewLength), Side = 1 };
+        var oldFile = new InputSide { File = CsvFile.Probe(_o.OldPath, _o.OldEncoding, forced, Quotes, whole, _o.OldOpen, _o.OldLength), Side = 0 };
+        var newFile = new InputSide { File = CsvFile.Probe(_o.NewPath, _o.NewEncoding, forced, Quotes, whole, _o.NewOpen, _o.NewLength), Side = 1 };
         DelimOld = oldFile.File.Delimiter; DelimNew = newFile.File.Delimiter;
 
         // ---- 同じ ASCII 互換エンコーディングならそのまま扱い、
@@ -345,7 +345,7 @@ public sealed class KeyedDiffEngine
         foreach (Worker w in _workers) try { w.Queue.CompleteAdding(); } catch { }
     }
 
-    private void Parse(FileInfoX f, BlockingCollection<Block> blocks)
+    private void Parse(InputSide f, BlockingCollection<Block> blocks)
     {
         byte delim = f.File.Delimiter;
         bool quotes = Quotes;
@@ -546,7 +546,7 @@ public sealed class KeyedDiffEngine
         public Worker(DiffSink sink) => Sink = sink;
     }
 
-    private sealed class FileInfoX
+    private sealed class InputSide
     {
         public required CsvFile File;
         public required byte Side;

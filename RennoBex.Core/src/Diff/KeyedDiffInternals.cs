@@ -193,7 +193,7 @@ internal sealed class Arena
             _pos += size;
         }
         var dest = chunk.AsSpan(offset);
-        BinaryWrite(dest, row.Length, keyStart, keyLength, keyQuoted);
+        WriteHeader(dest, row.Length, keyStart, keyLength, keyQuoted);
         row.CopyTo(dest.Slice(HeaderSize));
         Allocated += size;
         Live += size;
@@ -212,7 +212,7 @@ internal sealed class Arena
     }
 
     /// <summary>見出しを書く。キーの位置か長さが 16 bit に収まらないときは位置と長さを 0xFFFF にする</summary>
-    private static void BinaryWrite(Span<byte> dest, int len, int keyStart, int keyLength, bool keyQuoted)
+    private static void WriteHeader(Span<byte> dest, int len, int keyStart, int keyLength, bool keyQuoted)
     {
         MemoryMarshal.Write(dest, in len);
         // 0xFFFF is the marker for "not stored", so real values are only kept up to 65534. Both

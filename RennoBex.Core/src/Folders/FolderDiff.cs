@@ -22,22 +22,22 @@ public static class FolderDiff
         var result = new FolderDiffResult();
         var filter = new PathFilter(o.Include, o.Exclude, o.IgnoreFiles);
 
-        var A = List(o.OldDir, filter);
-        var B = List(o.NewDir, filter);
+        var oldFiles = List(o.OldDir, filter);
+        var newFiles = List(o.NewDir, filter);
 
         var both = new List<(string Rel, FileInfo Old, FileInfo New)>();
         var entries = new List<FolderEntry>();
 
-        foreach (var (rel, fi) in A)
+        foreach (var (rel, fi) in oldFiles)
         {
-            if (B.TryGetValue(rel, out var other))
+            if (newFiles.TryGetValue(rel, out var other))
                 both.Add((rel, fi, other));
             else
                 entries.Add(new FolderEntry(rel, FolderEntryKind.OnlyOld, fi.Length, 0, fi.LastWriteTime, null));
         }
-        foreach (var (rel, fi) in B)
+        foreach (var (rel, fi) in newFiles)
         {
-            if (!A.ContainsKey(rel))
+            if (!oldFiles.ContainsKey(rel))
                 entries.Add(new FolderEntry(rel, FolderEntryKind.OnlyNew, 0, fi.Length, null, fi.LastWriteTime));
         }
 
