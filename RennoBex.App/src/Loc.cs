@@ -23,7 +23,7 @@ public static class Loc
     /// languages of one key must use the same placeholder numbers, or string.Format throws on the
     /// side that asks for an argument that was not passed.
     /// </summary>
-    private static readonly Dictionary<string, (string Ja, string En)> S = new Dictionary<string, (string Ja, string En)>
+    private static readonly Dictionary<string, (string Ja, string En)> Strings = new Dictionary<string, (string Ja, string En)>
     {
         // ---- app menu (About / Settings) --------------------------------------------
         ["AppAbout"]    = ("RennoBex について", "About RennoBex"),
@@ -208,7 +208,7 @@ public static class Loc
     /// An unknown key comes back as the key itself rather than throwing, so a missing entry shows
     /// up on screen as its name instead of crashing the window.
     /// </summary>
-    public static string T(string key) => S.TryGetValue(key, out var v) ? (Ja ? v.Ja : v.En) : key;
+    public static string T(string key) => Strings.TryGetValue(key, out var v) ? (Ja ? v.Ja : v.En) : key;
 
     /// <summary>
     /// Formatting uses the invariant culture, so {0:N0} always groups digits with commas whichever

@@ -84,12 +84,12 @@ static class FolderCommand
                     // A table CSV is written only when keys are given, the old file looks like a
                     // table or is Excel, and it is not flagged IsOffice. Everything else gets a
                     // line diff.
-                    var tableTable = a.Keys.Count > 0 && oldF.KeyedAsTable;
+                    var asTable = a.Keys.Count > 0 && oldF.KeyedAsTable;
                     // The detail path mirrors the relative path with an added extension, for
                     // example a/b.txt becomes a/b.txt.diff.
-                    var outp = Path.Combine(a.DetailDir, e.RelPath + (tableTable ? ".csv" : ".diff"));
+                    var outp = Path.Combine(a.DetailDir, e.RelPath + (asTable ? ".csv" : ".diff"));
                     Directory.CreateDirectory(Path.GetDirectoryName(outp)!);
-                    if (tableTable) TableCommand.DiffQuiet(a, oldF, newF, outp);   // 表どうし: 表の CSV
+                    if (asTable) TableCommand.DiffQuiet(a, oldF, newF, outp);   // 表どうし: 表の CSV
                     else TextCommand.DiffQuiet(a, oldF, newF, outp);               // それ以外: 行で比べた diff
                     Interlocked.Increment(ref detailed);
                 }

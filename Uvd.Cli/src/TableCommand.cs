@@ -39,11 +39,11 @@ internal static class TableCommand
     // 表は順番が違うだけなら違いと数えない
     public static int RunUnordered(CliArgs a)
     {
-        var io = InputFile.Probe(a.Positional[0]);
-        var inew = InputFile.Probe(a.Positional[1]);
+        var oldIn = InputFile.Probe(a.Positional[0]);
+        var newIn = InputFile.Probe(a.Positional[1]);
 
         PrepareResult(a, "unordered");
-        var r = Engine(a, io, inew, a.OutPath, wholeLine: true).Run();
+        var r = Engine(a, oldIn, newIn, a.OutPath, wholeLine: true).Run();
         Print(a, r, unordered: true);
         // With row order ignored, a changed row shows up as one addition plus one deletion, so
         // only those two counts decide the exit code.
@@ -61,7 +61,7 @@ internal static class TableCommand
     }
 
     // 旧・新がどんな入れ物（.office.gz・Excel）でも、きれいな行だけを流し込む
-    private static KeyedDiffEngine Engine(CliArgs a, InputFile io, InputFile inew, string? outPath,
+    private static KeyedDiffEngine Engine(CliArgs a, InputFile oldIn, InputFile newIn, string? outPath,
         (string Column, string Value)? extra = null, bool append = false,
         (string Old, string New)? sheetPaths = null, bool wholeLine = false)
     {
@@ -91,18 +91,18 @@ internal static class TableCommand
         // handling, whatever the CLI format says.
         return new(new KeyedDiffOptions
         {
-            OldPath = sheetPaths?.Old ?? io.Path,
-            NewPath = sheetPaths?.New ?? inew.Path,
-            OldOpen = sheetPaths is null ? OpenInput(io) : null,
-            NewOpen = sheetPaths is null ? OpenInput(inew) : null,
-            OldLength = sheetPaths is null ? io.ContentLength : 0,
-            NewLength = sheetPaths is null ? inew.ContentLength : 0,
+            OldPath = sheetPaths?.Old ?? oldIn.Path,
+            NewPath = sheetPaths?.New ?? newIn.Path,
+            OldOpen = sheetPaths is null ? OpenInput(oldIn) : null,
+            NewOpen = sheetPaths is null ? OpenInput(newIn) : null,
+            OldLength = sheetPaths is null ? oldIn.ContentLength : 0,
+            NewLength = sheetPaths is null ? newIn.ContentLength : 0,
             OutPath = outPath,
             KeyColumns = a.Keys,
             WholeLine = wholeLine,
             // Excel のシートは TSV にして渡す
-            OldEncoding = sheetPaths is not null || io.IsOffice ? FileEncoding.Utf8 : a.Format.OldEncoding,
-            NewEncoding = sheetPaths is not null || inew.IsOffice ? FileEncoding.Utf8 : a.Format.NewEncoding,
+            OldEncoding = sheetPaths is not null || oldIn.IsOffice ? FileEncoding.Utf8 : a.Format.OldEncoding,
+            NewEncoding = sheetPaths is not null || newIn.IsOffice ? FileEncoding.Utf8 : a.Format.NewEncoding,
             Delimiter = sheetPaths is not null ? (byte)'\t' : a.Format.Delimiter,
             Quotes = sheetPaths is null && a.Format.Quotes,
             ExtraColumn = extra,
@@ -120,7 +120,7 @@ internal static class TableCommand
     }
 
     // Excel をシートごとに比べて束ねる。一時ファイルを作って回したら消す
-    private static int RunExcel(CliArgs a, InputFile io, InputFile inew)
+    private static int RunExcel(CliArgs a, InputFile oldIn, InputFile newIn)
     {
         // The process id plus a fresh Guid keeps concurrent runs from sharing or deleting each
         // other's sheet folder.
@@ -129,14 +129,14 @@ internal static class TableCommand
         int seq = 0;
         try
         {
-            var so = ReadSheets(io);
-            var sn = ReadSheets(inew);
+            var so = ReadSheets(oldIn);
+            var sn = ReadSheets(newIn);
             // Sheet order is the old file's sheets first, then sheets found only in the new file,
             // with each name once.
             var names = so.Select(s => s.Name).Concat(sn.Select(s => s.Name)).Distinct().ToList();
 
             bool first = true;
-            bool stop = false;
+            bool skipped = false;
             var sum = new KeyedDiffResult();
             foreach (var name in names)
             {
@@ -163,7 +163,7 @@ internal static class TableCommand
                 {
                     // Only the first counted sheet creates the output file; later sheets append to
                     // it, and each row is tagged with its sheet name in the extra column.
-                    r = Engine(a, io, inew, a.OutPath,
+                    r = Engine(a, oldIn, newIn, a.OutPath,
                         extra: ("シート", name), append: !first, sheetPaths: (pathOld, pathNew)).Run();
                 }
                 catch (ArgumentException e)
@@ -171,7 +171,7 @@ internal static class TableCommand
                     // An unmatchable sheet, for example one without the key columns, is reported
                     // and skipped. The other sheets still run, but the exit code becomes 1.
                     Console.WriteLine($"シート「{name}」: 照合できない（{e.Message}）");
-                    stop = true;
+                    skipped = true;
                     continue;
                 }
                 // 旧にも新にも行が無いシートは、最初のものを除いて数えない
@@ -187,11 +187,11 @@ internal static class TableCommand
             Console.WriteLine($"合計（{names.Count} シート）: 追加 {sum.Added:N0}／削除 {sum.Deleted:N0}／変更 {sum.ChangedRows:N0} 行（{sum.ChangedCells:N0} セル）／同じ {sum.SameRows:N0}");
             if (a.JsonPath is not null)
                 OutputGuard.WriteAllText(a.JsonPath,
-                    "{" + $"\"old\":{Program.JsonString(io.Path)},\"new\":{Program.JsonString(inew.Path)},\"sheets\":{names.Count},\"keys\":{Program.JsonArray(sum.KeyColumnNames)}," +
+                    "{" + $"\"old\":{Program.JsonString(oldIn.Path)},\"new\":{Program.JsonString(newIn.Path)},\"sheets\":{names.Count},\"keys\":{Program.JsonArray(sum.KeyColumnNames)}," +
                     $"\"oldRows\":{sum.OldRows},\"newRows\":{sum.NewRows},\"added\":{sum.Added},\"deleted\":{sum.Deleted},\"changedRows\":{sum.ChangedRows},\"changedCells\":{sum.ChangedCells},\"same\":{sum.SameRows}" + "}\n");
-            // stop forces exit code 1 even when no differences were found, so a skipped sheet is
+            // skipped forces exit code 1 even when no differences were found, so a skipped sheet is
             // never taken as "same".
-            return stop || sum.Added + sum.Deleted + sum.ChangedCells > 0 ? 1 : 0;
+            return skipped || sum.Added + sum.Deleted + sum.ChangedCells > 0 ? 1 : 0;
         }
         finally
         {
@@ -259,13 +259,13 @@ internal static class TableCommand
         }
     }
     // 結果を画面に出さずに比べる。差があれば true、同じなら false
-    internal static bool DiffQuiet(CliArgs a, InputFile io, InputFile inew, string? outPath)
+    internal static bool DiffQuiet(CliArgs a, InputFile oldIn, InputFile newIn, string? outPath)
     {
         // A fresh CliArgs is built with Quiet set, so no progress is drawn; only the keys and the
         // settings copied by MergeFormat carry over, and everything else stays at its default.
         var q = new CliArgs { Quiet = true };
         q.Keys.AddRange(a.Keys);
-        var r = Engine(MergeFormat(q, a), io, inew, outPath).Run();
+        var r = Engine(MergeFormat(q, a), oldIn, newIn, outPath).Run();
         return r.Added + r.Deleted + r.ChangedCells > 0;
     }
     private static CliArgs MergeFormat(CliArgs dst, CliArgs src)

@@ -116,8 +116,8 @@ internal static class TextCommand
         // 生のファイルは BOM があるので、BOM の 3 バイトのずれをここで引く（D18）。
         byte[] bom = new byte[4];
         int got;
-        using (var raw0 = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            got = raw0.ReadAtLeast(bom, 4, false);
+        using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            got = fs.ReadAtLeast(bom, 4, false);
         // The recorded starts skip a UTF-8 BOM, so a file that begins with EF BB BF gets a lead of
         // 3 added back; for example a line recorded at byte 0 sits at byte 3 in the raw file.
         // Files shorter than 3 bytes never count as having a BOM.
@@ -147,13 +147,13 @@ internal static class TextCommand
         => () => Path.Combine(a.TempDir ?? Path.GetTempPath(), $"uvd-hunk-{Environment.ProcessId}-{Guid.NewGuid():N}.tmp");
 
     /// <summary>フォルダー比較から呼ぶ最小の差分（明細だけ・詳しく比べない）。true なら差分あり</summary>
-    internal static bool DiffQuiet(CliArgs a, InputFile io, InputFile inew, string outPath)
+    internal static bool DiffQuiet(CliArgs a, InputFile oldIn, InputFile newIn, string outPath)
     {
-        var o = io.AsText(a.Format.OldEncoding, a.Raw);
-        var n = inew.AsText(a.Format.NewEncoding, a.Raw);
+        var o = oldIn.AsText(a.Format.OldEncoding, a.Raw);
+        var n = newIn.AsText(a.Format.NewEncoding, a.Raw);
         // Checked before the output file is created, so the listing path is tested against both
         // inputs while nothing has been written yet.
-        OutputGuard.Check(outPath, "明細", io.Path, inew.Path);
+        OutputGuard.Check(outPath, "明細", oldIn.Path, newIn.Path);
         using var stream = SafeFile.Create(outPath, 1024 * 1024);
         using var dw = new UnifiedDiffWriter(stream, o, n, a.Context, TempPath(a));
         var engine = new TextDiffEngine(Options(a, progress: null));
