@@ -195,7 +195,7 @@ public static class CsvBytes
         try
         {
             int la = Unquote(a, aq, r1), lb = Unquote(b, bq, r2);
-            return ((ReadOnlySpan<byte>)r1.AsSpan(0, la)).SequenceEqual(r2.AsSpan(0, lb));
+            return r1.AsSpan(0, la).SequenceEqual(r2.AsSpan(0, lb));
         }
         finally { ArrayPool<byte>.Shared.Return(r1); ArrayPool<byte>.Shared.Return(r2); }
     }

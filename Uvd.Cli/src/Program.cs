@@ -273,15 +273,14 @@ public static partial class Program
                 case "-enc-old": OldEncoding = TextEncodings.Parse(next()); return true;
                 case "-enc-new": NewEncoding = TextEncodings.Parse(next()); return true;
                 case "-d":
-                    // Stored as the ASCII byte: tab is 9, comma 44, semicolon 59, bar 124. "auto"
-                    // clears it so InputFile.Probe decides.
+                    // Stored as the ASCII byte. "auto" clears it so InputFile.Probe decides.
                     Delimiter = next() switch
                     {
                         "auto" => (byte?)null,
-                        "tab" or "\\t" or "\t" => (byte)9,
-                        "comma" or "," => 44,
-                        ";" => 59,
-                        "|" => 124,
+                        "tab" or "\\t" or "\t" => (byte)'\t',
+                        "comma" or "," => (byte)',',
+                        ";" => (byte)';',
+                        "|" => (byte)'|',
                         var x => throw new ArgumentException("-d は auto・,・tab・;・| のどれか: " + x),
                     };
                     return true;
@@ -343,7 +342,7 @@ public sealed class CliArgs
             IgnoreAllSpace = IgnoreAllSpace,
             IgnoreCase = IgnoreCase,
             StrictEol = StrictEol,
-            Delimiter = Format.Delimiter == null ? null : Format.Delimiter == 9 ? "tab" : ((char)Format.Delimiter.Value).ToString(),
+            Delimiter = Format.Delimiter == null ? null : Format.Delimiter == (byte)'\t' ? "tab" : ((char)Format.Delimiter.Value).ToString(),
             Quotes = Format.Quotes,
             OldEncoding = Format.OldEncoding?.ToString(),
             NewEncoding = Format.NewEncoding?.ToString(),

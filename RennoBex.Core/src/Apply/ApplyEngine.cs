@@ -369,7 +369,6 @@ public sealed class ApplyEngine(ApplyOptions o)
 			}
 			return false;
 		}
-		private Encoding enc=enc;
 		private char[] _chars=new char[256];
 		private byte[] _buf=new byte[512];
 	}

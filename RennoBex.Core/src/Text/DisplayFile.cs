@@ -49,7 +49,7 @@ public sealed class DisplayFile
             try
             {
                 using (var src = probe.IsOffice
-                           ? OfficeText.OpenStream(path, probe.Office!, raw)
+                           ? OfficeText.OpenStream(path, probe.Office, raw)
                            : probe.OpenContent())
                 using (var dst = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                                                 1 << 20))
