@@ -4,7 +4,7 @@ namespace RennoBex.Tests;
 
 public class FolderTests
 {
-    /// <summary>uvd 旧 新 -o 一覧 -include -exclude --ignore-file -detail（JOBS #5）。</summary>
+    /// <summary>uvd 旧 新 -o 一覧 -include -exclude --ignore-file -detail。</summary>
     [Fact]
     public void FolderCompare_FiltersListAndDetail()
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RennoBex.Tests;
 
-/// <summary>文字の比較（issue 6）：uvd の unified diff と、TextDiffEngine の分かれ道。</summary>
+/// <summary>文字の比較：uvd の unified diff と、TextDiffEngine の分かれ道。</summary>
 public class TextTests
 {
     [Fact]

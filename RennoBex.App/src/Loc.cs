@@ -102,7 +102,7 @@ public static class Loc
         ["LongLine"]       = (" …（長い行の残りは省略）", " … (rest of the long line omitted)"),
 
         // ---- table result view ----------------------------------------------------------
-        // Console output (-quiet/-json) stays Japanese by design; GUI follows the setting.
+        // Console output (-q/-json) stays Japanese by design; GUI follows the setting.
         ["Kind"]              = ("区分",     "Kind"),
         ["All"]               = ("すべて",   "All"),
         ["Added"]             = ("追加",     "Added"),
@@ -218,7 +218,7 @@ public static class Loc
     public static string F(string key, params object[] args) => string.Format(CultureInfo.InvariantCulture, T(key), args);
 
     /// <summary>The 区分 values stay Japanese in the data, as in the console output
-    /// (-json, -quiet). GUI maps those for display only.</summary>
+    /// (-json, -q). GUI maps those for display only.</summary>
     public static string Kind(string kind) => Ja ? kind : kind switch
     {
         "追加" => "Added", "削除" => "Deleted", "変更" => "Changed",

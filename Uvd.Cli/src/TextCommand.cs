@@ -6,7 +6,7 @@ using static RennoBex.Core.OutputGuard;
 
 namespace Uvd.Cli;
 
-/// <summary>文字部分の差分（--mode text と、自動で文字と判断したとき）</summary>
+/// <summary>テキストの差分（-key も -unordered も無いとき）</summary>
 internal static class TextCommand
 {
     public static int Run(CliArgs a)
@@ -64,7 +64,7 @@ internal static class TextCommand
             if (stream is SafeFile sf) sf.Commit();
         }
 
-        // 結果パッケージ（D16）：見出し抽出（D19）が辿る差分を残す。
+        // 結果パッケージ：画面が読む hunk と、両側の行の索引を残す。
         if (rec != null)
         {
             string p = Path.Combine(a.ResultDir!, "hunks.bin");
@@ -113,7 +113,7 @@ internal static class TextCommand
         // so no index is written.
         if (!raw || starts == null || f.IsOffice || f.IsCompressed) return null;
         // 最初の文字が BOM（UTF-8 の EF BB BF）のとき、変換のファイルは BOM を落としてそろえ、比較の行はそのファイル（UTF-8・BOM を数えない）でそろう。
-        // 生のファイルは BOM があるので、BOM の 3 バイトのずれをここで引く（D18）。
+        // 生のファイルは BOM があるので、BOM の 3 バイトのずれをここで引く。
         byte[] bom = new byte[4];
         int got;
         using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -191,7 +191,7 @@ internal static class TextCommand
         }
     }
 
-    /// <summary>明細を出力しないとき（--no-output）の受け口。差分の数だけ数える
+    /// <summary>明細を出力しないとき（-o が無いとき）の受け口。差分の数だけ数える
     /// （hunk の数。UnifiedDiffWriter と同じく、2×context 行より離れた変化は別の hunk）</summary>
     sealed class CountingSink(int context) : ITextDiffSink
     {

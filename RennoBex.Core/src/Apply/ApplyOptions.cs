@@ -6,20 +6,20 @@ namespace RennoBex.Core.Apply;
 /// </summary>
 public sealed class ApplyOptions
 {
-    /// <summary>The original this library encoded the file from.</summary>
+    /// <summary>The old file, which the diff is applied to.</summary>
     public required string OldPath { get; init; }
 
-    /// <summary>The file the difference is taken against, full or delta-compressed.</summary>
+    /// <summary>The new file; the rows the diff marks as added are taken from it.</summary>
     public required string NewPath { get; init; }
 
     /// <summary>
-    /// The difference this library wrote with
-    /// <see cref="Compress.CompressOptions.DiffPath"/>. It is what carries the key columns, which are
-    /// ordinary columns in the changed file and cannot be passed any other way.
+    /// The diff a keyed compare wrote to <see cref="Diff.KeyedDiffOptions.OutPath"/>, possibly with
+    /// rows removed. It is what carries the key columns, which are ordinary columns in the changed
+    /// file and cannot be passed any other way.
     /// </summary>
     public required string DiffPath { get; init; }
 
-    /// <summary>Where the reconstructed file goes. It is written as this library's own encoding.</summary>
+    /// <summary>Where the reconstructed file goes. It is written in the old file's encoding.</summary>
     public required string OutPath { get; init; }
 
     /// <summary>

@@ -52,7 +52,7 @@ public static class Myers
             var vp = trace[d];
             int k = xi - yi;
             // Re-derives the same choice made in the forward pass from the saved frontier, so it
-            // must mirror line 153.
+            // must use the same test as the forward loop.
             int prevK = (k == -d || (k != d && vp[off + k - 1] < vp[off + k + 1])) ? k + 1 : k - 1;
             int prevX = vp[off + prevK];
             int prevY = prevX - prevK;
